@@ -207,6 +207,12 @@ namespace GridBot2Update
         }
     }
 
+    public enum FilterType
+    {
+        Exclude,
+        Include
+    }
+
     public class FileList
     {
         public string FileName;
