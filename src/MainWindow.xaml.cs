@@ -125,7 +125,7 @@ namespace GridBot2Update
         {
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://updates.example/downloads/LAST_VERSION.txt");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Properties.Settings.Default.UpdateUrl + "LAST_VERSION.txt");
 
                 Stream respGetString = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
 
@@ -293,7 +293,7 @@ namespace GridBot2Update
 
             string ArchiveFileName = "GridBot2_" + Version + ".zip";
 
-            string DownloadUrl = "https://updates.example/downloads/" + ArchiveFileName;
+            string DownloadUrl = Properties.Settings.Default.UpdateUrl + ArchiveFileName;
 
             this.Dispatcher.Invoke((ThreadStart)(() =>
             {
