@@ -16,13 +16,12 @@ namespace GridBot2Update.Tests
                 Directory.Delete(Root, recursive: true);
         }
 
-        private string MakeFile(string RelativePath, string Text = "new", int DaysOld = 1)
+        private void MakeFile(string RelativePath, string Text = "new", int DaysOld = 1)
         {
             string FileName = Path.Combine(Root, RelativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             File.WriteAllText(FileName, Text);
             File.SetLastWriteTime(FileName, DateTime.Now.AddDays(-DaysOld).AddHours(-1));
-            return FileName;
         }
 
         private string[] FileNames(string RelativeFolder)
