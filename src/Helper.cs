@@ -190,7 +190,7 @@ namespace GridBot2Update
 
         public static string FileMaskToRegEx(string FileMask)
         {
-            string result = string.Empty;
+            string result = "^";
 
             foreach (char c in FileMask)
             {
@@ -199,11 +199,11 @@ namespace GridBot2Update
                     case '.': result += "\\."; break;
                     case '?': result += "."; break;
                     case '*': result += ".*"; break;
-                    default: result += c.ToString(); break;
+                    default: result += Regex.Escape(c.ToString()); break;
                 }
             }
 
-            return result;
+            return result + "$";
         }
     }
 

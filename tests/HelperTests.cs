@@ -97,12 +97,13 @@ namespace GridBot2Update.Tests
             MakeFile("work/GridBot2.xml");
             MakeFile("work/GridBot2.exe.manifest");
             MakeFile("work/GridBot2.exe");
+            MakeFile("work/GridBot2.xml.bak");
 
             int Count = Helper.DeleteFiles(Path.Combine(Root, "work"),
                                 new string[] { "*.pdb", "*.xml", "*.manifest", "*.application" }, FilterType.Include, 0, -1);
 
             Assert.Equal(3, Count);
-            Assert.Equal(new[] { "GridBot2.exe" }, FileNames("work"));
+            Assert.Equal(new[] { "GridBot2.exe", "GridBot2.xml.bak" }, FileNames("work"));
             Assert.Equal(0, Helper.DeleteFiles(Path.Combine(Root, "missing"), null, FilterType.Exclude, 0, -1));
         }
 
@@ -131,11 +132,12 @@ namespace GridBot2Update.Tests
         [Fact]
         public void FileMaskToRegEx_TurnsDotQuestionAndStarIntoRegex()
         {
-            Assert.Equal("GridBot2_.\\..*", Helper.FileMaskToRegEx("GridBot2_?.*"));
+            Assert.Equal("^GridBot2_.\\..*$", Helper.FileMaskToRegEx("GridBot2_?.*"));
             Regex reg = new Regex(Helper.FileMaskToRegEx("GridBot2_?.*"));
             Assert.Matches(reg, "GridBot2_1.zip");
             Assert.DoesNotMatch(reg, "GridBot2_1xzip");
             Assert.DoesNotMatch(reg, "GridBot2_.zip");
+            Assert.Matches(new Regex(Helper.FileMaskToRegEx("GridBot2 (1)+.db")), "GridBot2 (1)+.db");
         }
 
         [Fact]
