@@ -45,6 +45,12 @@ namespace GridBot2Update
 
         private void MyWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (IsUpdating) // пока идет обновление, окно не закрываем
+            {
+                e.Cancel = true;
+                return;
+            }
+
             // тут будем сохранять настройки
             Properties.Settings.Default.Save();
         }
@@ -236,6 +242,9 @@ namespace GridBot2Update
 
         private void b_Update_Click(object sender, RoutedEventArgs e)
         {
+            if (IsUpdating)
+                return;
+
             IsUpdating = true;
             UpdateAsync();
         }
@@ -253,11 +262,15 @@ namespace GridBot2Update
             {
                 foreach (Process runningBot in runningGridBots)
                 {
-                    if (System.IO.Path.GetDirectoryName(runningBot.MainModule.FileName) == Environment.CurrentDirectory)
+                    try
                     {
-                        IsRun = true;
-                        break;
+                        if (System.IO.Path.GetDirectoryName(runningBot.MainModule.FileName) == Environment.CurrentDirectory)
+                        {
+                            IsRun = true;
+                            break;
+                        }
                     }
+                    catch (Exception) { } // к процессу другого пользователя или другой разрядности доступа нет
                 }
             }
 
@@ -501,6 +514,7 @@ namespace GridBot2Update
         public async void UpdateAsync()
         {
             await Task.Run(() => Update());
+            IsUpdating = false;
         }
 
         private void b_CopyErrorText_Click(object sender, RoutedEventArgs e)
