@@ -133,17 +133,15 @@ namespace GridBot2Update
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Properties.Settings.Default.UpdateUrl + "LAST_VERSION.txt");
 
-                Stream respGetString = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
+                Stream respGetString = request.GetResponse().GetResponseStream();
 
                 int c = 0;
                 string text = "";
-                int v = 1;
                 while ((c = respGetString.ReadByte()) != -1)
                 {
                     if ((char)c == '\n') break;
 
                     text += ((char)c).ToString();
-                    v++;
                 }
 
                 v_LastVersion.Content = text;
