@@ -123,17 +123,17 @@ namespace GridBot2Update
             DateTime CurrentDate = DateTime.Now;
             int DeleteCount = 0;
                         
-            string[] Files1 = Directory.GetFiles(Folder);
+            string[] Files = Directory.GetFiles(Folder);
 
             List<FileList> SortedFiles = new List<FileList>();
 
-            foreach (string s in Files1)
+            foreach (string s in Files)
             {
-                bool NeedToCopy = true;
+                bool NeedToDelete = true;
                 if (FileFilterType == FilterType.Exclude)
-                    NeedToCopy = true;
+                    NeedToDelete = true;
                 if (FileFilterType == FilterType.Include)
-                    NeedToCopy = false;
+                    NeedToDelete = false;
 
                 if (FileFilterMask != null)
                 {
@@ -143,17 +143,17 @@ namespace GridBot2Update
                         if (reg.IsMatch(Path.GetFileName(s)))
                         {
                             if (FileFilterType == FilterType.Exclude)
-                                NeedToCopy = false;
+                                NeedToDelete = false;
                             if (FileFilterType == FilterType.Include)
                             {
-                                NeedToCopy = true;
+                                NeedToDelete = true;
                                 break;
                             }
                         }
                     }
                 }
 
-                if (NeedToCopy)
+                if (NeedToDelete)
                 {
                     DateTime LastWrite = File.GetLastWriteTime(s);
                     double DaysAge = (CurrentDate - LastWrite).TotalDays;
