@@ -178,21 +178,21 @@ namespace GridBot2Update
                 return -2;
 
             string CurVer = CurrentVersion.Trim(new char[] { ' ', '\n', '_', ',', '.' });
-            string[] sss = CurVer.Split(new char[] { '\n' });
-            if (sss == null)
+            string[] Parts = CurVer.Split(new char[] { '\n' });
+            if (Parts == null)
                 return -2;
-            if(sss.Length == 0)
+            if(Parts.Length == 0)
                 return -2;
-            CurVer = sss[0];
+            CurVer = Parts[0];
 
             string LastVer = LastVersion.Trim(new char[] { ' ', '\n', '_', ',', '.' });
             
-            sss = LastVer.Split(new char[] { '\n' });
-            if (sss == null)
+            Parts = LastVer.Split(new char[] { '\n' });
+            if (Parts == null)
                 return -2;
-            if (sss.Length == 0)
+            if (Parts.Length == 0)
                 return -2;
-            LastVer = sss[0];
+            LastVer = Parts[0];
 
             if (CurVer == LastVer) // равны -  обновленние не нужно
                 return 0;
@@ -200,21 +200,21 @@ namespace GridBot2Update
             // пока сравним только последнюю цифру версии приложения 
             // v.1_0.943.20        - 23 символ
 
-            sss = CurVer.Split(new char[] { '.' });
-            if(sss == null)
+            Parts = CurVer.Split(new char[] { '.' });
+            if(Parts == null)
                 return -2;
-            if (sss.Length < 4)
+            if (Parts.Length < 4)
                 return -2;
 
-            int CurV = Int32.Parse(sss[3]);
+            int CurV = Int32.Parse(Parts[3]);
             
-            sss = LastVer.Split(new char[] { '.' });
-            if (sss == null)
+            Parts = LastVer.Split(new char[] { '.' });
+            if (Parts == null)
                 return -2;
-            if (sss.Length < 4)
+            if (Parts.Length < 4)
                 return -2;
 
-            int LastV = Int32.Parse(sss[3]);
+            int LastV = Int32.Parse(Parts[3]);
 
             if (CurV == LastV) // равны -  обновленние не нужно
                 return 0;
